@@ -216,6 +216,7 @@ namespace Rendario.ImageProcessing.RawImageImplementation
                 {
                     // If the bin counts differ, the identity map is returned, so applying it
                     // leaves the image unchanged.
+                    for (int i = 0; i < histSize; ++i) histogramMap[i] = i;
                     return histogramMap;
                 }
 
