@@ -128,13 +128,11 @@ namespace Rendario.Imaging
             return (byte*)data + y * descriptor.StrideY + x * descriptor.StrideX;
         }
 
-        public RawImage Clone(Access access)
+        public unsafe RawImage Clone(Access access)
         {
             RawImage copy = new RawImage(descriptor, access);
-            int bytes = descriptor.StrideY * descriptor.Height;
-            byte[] buffer = new byte[bytes];
-            Marshal.Copy(data, buffer, 0, bytes);
-            Marshal.Copy(buffer, 0, copy.data, bytes);
+            long bytes = (long)descriptor.StrideY * descriptor.Height;
+            Buffer.MemoryCopy((void*)data, (void*)copy.data, bytes, bytes);
             return copy;
         }
 
