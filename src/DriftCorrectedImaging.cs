@@ -97,9 +97,9 @@ namespace Rendario.ImageProcessing.RawImageImplementation
         /// </summary>
         public void AddImage(Rendario.Imaging.RawImage image)
         {
-            // In integration mode currentImageIndex is never incremented, so this check compares
-            // the same value on every call. Its result depends only on numberOfFrames.
-            if (!averaging && ((currentImageIndex + 1) > numberOfFrames))
+            // In integration mode each call advances currentImageIndex, so the first image and
+            // numberOfFrames - 1 added frames are taken and the next call throws.
+            if (!averaging && (currentImageIndex++ > numberOfFrames))
             {
                 throw new ArgumentException("More images provided then the max number of frames.");
             }

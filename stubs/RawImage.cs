@@ -51,6 +51,9 @@ namespace Rendario.Imaging
         private DescriptorData descriptor;
         private IntPtr data;
 
+        /// <summary>For a half spectrum: the width of the image it is the transform of.</summary>
+        internal int SpectrumWidth;
+
         public RawImage(int width, int height, Encoding encoding, int bits, Access access)
         {
             descriptor.Width = width;
