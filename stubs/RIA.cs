@@ -21,6 +21,7 @@ namespace Rendario.Imaging
             private readonly RIPL ripl = new RIPL();
             private readonly Rectangle area;
             private RawImage reference;
+            private RawImage referenceSpectrum;
 
             internal ShiftMeasurer(Rectangle area)
             {
@@ -43,9 +44,10 @@ namespace Rendario.Imaging
                 if (reference == null)
                 {
                     reference = image.Clone(RawImage.Access.Clone);
+                    referenceSpectrum = Spectrum(reference);
                     return new ShiftResult { dx = 0f, dy = 0f, confidence = 1f };
                 }
-                RawImage spectrum = ripl.Complex.MultiplyCC(Spectrum(image), Spectrum(reference));
+                RawImage spectrum = ripl.Complex.MultiplyCC(Spectrum(image), referenceSpectrum);
                 Whiten(spectrum);
                 RawImage correlation = ripl.Transforms.IFFT(spectrum, RIPL.IFFT_Mode.VALUES);
                 PointF peak = ripl.Statistics.InterpolatePeak(correlation, ripl.Statistics.MaximumPosition(correlation), 3);
@@ -89,7 +91,10 @@ namespace Rendario.Imaging
             {
                 ripl.Dispose();
                 if (reference != null)
+                {
                     reference.Dispose();
+                    referenceSpectrum.Dispose();
+                }
             }
         }
 
