@@ -225,8 +225,8 @@ namespace Rendario.ImageProcessing.RawImageImplementation
                         // The position is converted back into scaled correlation-map coordinates,
                         // inverting the mapping above, so the blocking image lands on the peak
                         // just found.
-                        pos.X = (foundXMax + scaledFiducialImage.Descriptor.Width / 2) / fiducialWidthScale;
-                        pos.Y = (foundYMax + scaledFiducialImage.Descriptor.Height / 2) / fiducialHeightScale;
+                        pos.X = foundXMax / fiducialWidthScale + scaledFiducialImage.Descriptor.Width / 2;
+                        pos.Y = foundYMax / fiducialHeightScale + scaledFiducialImage.Descriptor.Height / 2;
 
                         matchIm = BlockFoundFiducial(matchIm, stop, pos);
 

@@ -107,9 +107,9 @@ namespace Rendario.ImageProcessing.RawImageImplementation
                     if (fastMatchResults.ResultCollection.Count > 0)
                     {
                         Match fastMatch = (Match)fastMatchResults.ResultCollection[0];
-                        // The result entry at index 0 is either the vertex match or a placeholder
-                        // with rotation 0. A placeholder therefore centres the fine search on 0
-                        // rad.
+                        // The result entry at index 0 is the vertex match, or a placeholder with
+                        // rotation 0 when the vertex angle finds no match. A placeholder therefore
+                        // centres the fine search on 0 rad.
                         nominal = (double)(Quantity)fastMatch.Rotation;
                         Inc = Math.PI / 180;    //1 degrees
                         // The fine pass covers plus or minus 1 degree around the coarse angle, in
@@ -216,23 +216,13 @@ namespace Rendario.ImageProcessing.RawImageImplementation
                     Match exactMatcOverlay = (Match)almostMatch.ResultCollection[0];
                     exactMatcOverlay.Rotation = new Angle(ResultRad);
                     // The cutout is made only when the best score is at or below the threshold.
-                    // Without a cutout, this branch still records a Failed placeholder match
-                    // instead of the real one.
+                    // It only adds MatchImage; the vertex match is recorded either way.
                     if (DeteriorationCorrection && exactMatcOverlay.Score <= this.MatchStrategy.DeteriorationThreshold)
                     {
                         deteriorationCorrection = CreateCutoutFromRotatedMatch(patternImage, inputImage, exactMatcOverlay);
                     }
-                    if (deteriorationCorrection != null)
-                    {
-                        newResults.MatchImage = deteriorationCorrection;
-                        newResults.Add(exactMatcOverlay, Interface.SuccesStatus.Success);
-                    }
-                    else
-                    {
-                        Match notHoldingAnything = new Match();
-                        notHoldingAnything.Rotation = new Angle(0);
-                        newResults.Add(notHoldingAnything, Interface.SuccesStatus.Failed);
-                    }
+                    newResults.MatchImage = deteriorationCorrection;
+                    newResults.Add(exactMatcOverlay, Interface.SuccesStatus.Success);
                 }
                 else
                 {
