@@ -320,8 +320,8 @@ namespace Rendario.ImageProcessing.RawImageImplementation
                 switch (bits)
                 {
                     case 8:
+                        using (RawImage.WriteAccessor<byte> ptrAaccessor = modImg.GetWriteAccess<byte>())
                         {
-                            RawImage.WriteAccessor<byte> ptrAaccessor = modImg.GetWriteAccess<byte>();
 
                             byte* ptrA = (byte*)(void*)ptrAaccessor.Ptr(0);
 
@@ -341,8 +341,8 @@ namespace Rendario.ImageProcessing.RawImageImplementation
                             break;
                         }
                     case 16:
+                        using (RawImage.WriteAccessor<ushort> ptrAaccessor = modImg.GetWriteAccess<ushort>())
                         {
-                            RawImage.WriteAccessor<ushort> ptrAaccessor = modImg.GetWriteAccess<ushort>();
 
                             ushort* ptrA = (ushort*)(void*)ptrAaccessor.Ptr(0);
                             

@@ -183,12 +183,6 @@ namespace Rendario.ImageProcessing.RawImageImplementation
                         matchIm, // The area to be searched.
                         roiTotal); // and the boundaries of the roi.
 
-                    // The position is shifted back by half a template and multiplied up to
-                    // full-resolution master coordinates. For example, with factor 4, template
-                    // width 25 and peak X 40, the result is 4·(40-12) = 112.
-                    pos.X = fiducialWidthScale * (pos.X - scaledFiducialImage.Descriptor.Width / 2);
-                    pos.Y = fiducialHeightScale * (pos.Y - scaledFiducialImage.Descriptor.Height / 2);
-
                     // No match found: Exit do loop.
                     if (pos.X == -1 && pos.Y == -1)
                     {
@@ -196,6 +190,12 @@ namespace Rendario.ImageProcessing.RawImageImplementation
                         ++iter;
                         continue;
                     }
+
+                    // The position is shifted back by half a template and multiplied up to
+                    // full-resolution master coordinates. For example, with factor 4, template
+                    // width 25 and peak X 40, the result is 4·(40-12) = 112.
+                    pos.X = fiducialWidthScale * (pos.X - scaledFiducialImage.Descriptor.Width / 2);
+                    pos.Y = fiducialHeightScale * (pos.Y - scaledFiducialImage.Descriptor.Height / 2);
 
                     double foundX = pos.X;
                     double foundY = pos.Y;
@@ -316,6 +316,7 @@ namespace Rendario.ImageProcessing.RawImageImplementation
             // The original fiducial pixels are pasted back over the centered area, so only the
             // surroundings come from the taper.
             ripl.Conversions.Paste(taperedFiducialImage, theOriginalFiducialImage, maxPos3);
+            ripl.Dispose();
 
             System.Windows.Point vector = new System.Windows.Point(0.0, 0.0);
 
@@ -505,12 +506,11 @@ namespace Rendario.ImageProcessing.RawImageImplementation
                 left = 0.0;
             }
 
-            // Clamping to widthMaster - 1 leaves the cut one pixel narrower than the template. The
-            // size check in the callers then fails, and the score stays 0.
-            if (right >= widthMaster)
+            // right and top lie just past the box, so a box may end at the master's border.
+            if (right > widthMaster)
             {
-                left -= right - (widthMaster - 1);
-                right = widthMaster - 1;
+                left -= right - widthMaster;
+                right = widthMaster;
             }
 
             if (bottom < 0)
@@ -519,10 +519,10 @@ namespace Rendario.ImageProcessing.RawImageImplementation
                 bottom = 0.0;
             }
 
-            if (top >= heightMaster)
+            if (top > heightMaster)
             {
-                bottom -= top - (heightMaster - 1);
-                top = heightMaster - 1;
+                bottom -= top - heightMaster;
+                top = heightMaster;
             }
 
             // Copy data into temporary image container.

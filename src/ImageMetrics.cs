@@ -592,8 +592,8 @@ namespace Rendario.ImageProcessing.RawImageImplementation
             {
 
                 // Each pixel's value is its first byte. For 8bpp indexed that byte is the palette
-                // index. For 24 and 32 bit GDI+ formats it is the blue channel. For 48 and 64 bit
-                // formats it is the low byte of the first channel.
+                // index. For 24 and 32 bit GDI+ formats it is the blue channel. For 16 bit grey and
+                // for 48 and 64 bit formats it is the whole 16-bit first channel.
                 Bitmap theBitmap = image as Bitmap;
 
                 int bitmapWidth = theBitmap.Width;
@@ -612,6 +612,7 @@ namespace Rendario.ImageProcessing.RawImageImplementation
                     System.Drawing.Imaging.ImageLockMode.ReadOnly, pf);
 
                 int bytesPerPixel = BytesPerPixel(pf);
+                bool wideChannel = bytesPerPixel > 4 || pf == System.Drawing.Imaging.PixelFormat.Format16bppGrayScale;
 
                 int heightInPixels = bmpData.Height;
 
@@ -630,7 +631,7 @@ namespace Rendario.ImageProcessing.RawImageImplementation
                     for (int x = 0; x < bitmapWidth; x++)
                     {
 
-                        returnArray[x, y] = (double)*_rgbPtr;
+                        returnArray[x, y] = wideChannel ? *(ushort*)_rgbPtr : (double)*_rgbPtr;
 
                         _rgbPtr += bytesPerPixel;
 
@@ -682,8 +683,8 @@ namespace Rendario.ImageProcessing.RawImageImplementation
                 }
                 else
                 {
-                    // Formats not listed are treated as 3 bytes per pixel.
-                    return 3;
+                    // Formats not listed take their size from GDI+.
+                    return Image.GetPixelFormatSize(pf) / 8;
                 }
             }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using Rendario.Imaging;
 using Rendario.ImageProcessing.Interface.Raw;
@@ -133,7 +134,7 @@ namespace Rendario.ImageProcessing.RawImageImplementation
         /// </summary>
         private ImageMatchResults ExecuteWithRotationFast(RawImage inputImage, RawImage patternImage, bool DeteriorationCorrection, int NumberToFind, double StartAngle_rad, double EndAngle_rad, double IncAngle_rad)
         {
-            RIPL ripl2 = new Rendario.Imaging.RIPL();
+            RIPL ripl2 = ripl;
             const int ReduceFactor = 2;
             // Integer division drops odd pixels. For example, a width of 1023 becomes 511.
             Size newImagesize = new Size(inputImage.Descriptor.Size.Width / ReduceFactor, inputImage.Descriptor.Size.Height / ReduceFactor);
@@ -152,10 +153,10 @@ namespace Rendario.ImageProcessing.RawImageImplementation
             const double RadiansToDegrees = 180 / Math.PI;
             ImageMatchResults results = new ImageMatchResults();
             ImageMatchResults newResults = new ImageMatchResults();
-            RIPL ripl2 = new RIPL();
-            // A zero Start, End or increment skips the whole search, so a sweep starting or ending
-            // at exactly 0 rad returns empty results with the Failed status.
-            if ((Math.Abs(Start) > 0) && (Math.Abs(End) > 0) && (Math.Abs(Inc) > 0) && (Math.Abs(End - Start) > 0))
+            RIPL ripl2 = ripl;
+            // A zero increment or range skips the whole search and returns empty results with the
+            // Failed status.
+            if ((Math.Abs(Inc) > 0) && (Math.Abs(End - Start) > 0))
             {
                 double angle = Start;
                 RawImage theOriginalFiducialImage;
@@ -167,7 +168,7 @@ namespace Rendario.ImageProcessing.RawImageImplementation
                 {
                     NumberOfDataPoints = 3;
                 }
-                PointF[] buildingCurve = new PointF[NumberOfDataPoints];
+                List<PointF> buildingCurve = new List<PointF>(NumberOfDataPoints);
 
                 // Calculate the match data points for all angle values.
                 for (int i = 0; i < NumberOfDataPoints; i++)
@@ -175,13 +176,11 @@ namespace Rendario.ImageProcessing.RawImageImplementation
                     theOriginalFiducialImage = ripl2.Geometric.Rotate(patternImage, angle);
                     ImageMatchResults matchResult = ExecuteOne(inputImage, theOriginalFiducialImage, false, 1);
 
-                    // If an angle finds no match, its curve point stays at (0,0). That point still
-                    // enters the parabola fit.
+                    // An angle that finds no match adds no point to the parabola fit.
                     if (matchResult.ResultCollection.Count > 0)
                     {
                         Match match = (Match)matchResult.ResultCollection[0];
-                        buildingCurve[i].X = (float)(angle * RadiansToDegrees);
-                        buildingCurve[i].Y = (float)match.Score;
+                        buildingCurve.Add(new PointF((float)(angle * RadiansToDegrees), (float)match.Score));
                         // Angle is stored in degrees here for the histogram. It is converted back
                         // to radians in the loop at the end.
                         match.Rotation = new Angle(angle * RadiansToDegrees);
@@ -195,7 +194,7 @@ namespace Rendario.ImageProcessing.RawImageImplementation
                 PointF[] dummy = null;
                 // The fit uses only the points centred on the highest score, so that the parabola
                 // is fitted to a single peak.
-                dummy = MakeArraySymmetric(buildingCurve);
+                dummy = MakeArraySymmetric(buildingCurve.ToArray());
                 // Calculation of the best match with parabola.
                 Parabola calcCurve = new Parabola(dummy, false); // just use real values here.
                 PointF pointOfMax = new PointF();
@@ -264,6 +263,8 @@ namespace Rendario.ImageProcessing.RawImageImplementation
             // still fits inside the window.
             double X = Math.Abs(2.0 * (rotY.Elements[0] - (width / 2.0)));
             double Y = Math.Abs(2.0 * (rotX.Elements[2] - (height / 2.0)));
+            rotX.Dispose();
+            rotY.Dispose();
             Size newSize = new System.Drawing.Size(templateImage.Descriptor.Width + (int)(X + 0.5), templateImage.Descriptor.Height + (int)(Y + 0.5));
             Point topLeftInMatchImage = new Point((int)(M.Position.X + 0.5 - (newSize.Width / 2.0)),
                                                     (int)(M.Position.Y + 0.5 - (newSize.Height / 2.0)));
@@ -273,10 +274,9 @@ namespace Rendario.ImageProcessing.RawImageImplementation
 
             int matchImageWidth = testImage.Descriptor.Width;
             int matchImageHeight = testImage.Descriptor.Height;
-            // Uses half the width and height from the top-left corner, which is stricter than the
-            // actual rectangle bounds. Any region near an edge is rejected.
-            if (!((rectInTestImage.X - rectInTestImage.Width / 2 <= 0) || (rectInTestImage.Y - rectInTestImage.Height / 2 <= 0) ||
-                    (rectInTestImage.X + rectInTestImage.Width / 2 >= matchImageWidth) || (rectInTestImage.Y + rectInTestImage.Height / 2 >= matchImageHeight)))
+            // A region that reaches the image border is rejected.
+            if (!((rectInTestImage.X <= 0) || (rectInTestImage.Y <= 0) ||
+                    (rectInTestImage.Right >= matchImageWidth) || (rectInTestImage.Bottom >= matchImageHeight)))
             {
                 // create Snippet from matchImage with plus-signs at corners around borders of templateImage size , snippet size WxH =  templateImage.Descriptor.Width  templateImage.Descriptor.Height,
                 RawImage SnippetFromMatchImage = ripl.Conversions.Copy(testImage, rectInTestImage);
@@ -400,12 +400,13 @@ namespace Rendario.ImageProcessing.RawImageImplementation
                     // A negative Top disables bounding even when Bounded is set.
                     if (MatchStrategy.BoundRect.Top >= 0)
                     {
+                        Rectangle boundRect = Scaled(MatchStrategy.BoundRect, inputImage, this.InputImage);
                         // Use RIPL Copy function to cut a subimage from the image.    
-                        myInputImage = ripl.Conversions.Copy(inputImage, MatchStrategy.BoundRect);
+                        myInputImage = ripl.Conversions.Copy(inputImage, boundRect);
                         // Matches are found in the cropped image. These offsets move the positions
-                        // back into full-image coordinates.
-                        offsetX = MatchStrategy.BoundRect.Left;
-                        offsetY = MatchStrategy.BoundRect.Top;
+                        // back into the coordinates of inputImage.
+                        offsetX = boundRect.Left;
+                        offsetY = boundRect.Top;
                     }
                 }
 
@@ -417,7 +418,7 @@ namespace Rendario.ImageProcessing.RawImageImplementation
                 {
                     try
                     {
-                        myPatternImage = ripl.Conversions.Copy(patternImage, PatternLocation);
+                        myPatternImage = ripl.Conversions.Copy(patternImage, Scaled(PatternLocation, patternImage, this.PatternImage));
                     }
                     catch (Exception exc)
                     {
@@ -495,10 +496,9 @@ namespace Rendario.ImageProcessing.RawImageImplementation
                                                       (int)(m.Position.Y + 0.5 - (rect_size.Height / 2.0)));
                             rect.Location = topLeft;
                             rect.Size = rect_size;
-                            // Skips any region whose top-left corner is at 0 or below. The far
-                            // edges are not checked here, so an out-of-range copy falls through to
-                            // the catch block and the result is reported as Failed.
-                            if ((topLeft.X > 0) && (topLeft.Y > 0))
+                            // Skips any region whose top-left corner is at 0 or below, or that
+                            // reaches past the right or bottom edge.
+                            if ((topLeft.X > 0) && (topLeft.Y > 0) && (rect.Right <= inputImage.Descriptor.Width) && (rect.Bottom <= inputImage.Descriptor.Height))
                             {
                                 myResults.MatchImage = ripl.Conversions.Copy(inputImage, rect);
                             }
@@ -515,6 +515,16 @@ namespace Rendario.ImageProcessing.RawImageImplementation
             }
 
             return myResults;
+        }
+
+        /// <summary>
+        /// Scales a rectangle given on fullImage to image, which the fast rotation correction
+        /// reduces; on an image of the same size it stays as it is.
+        /// </summary>
+        private static Rectangle Scaled(Rectangle r, RawImage image, RawImage fullImage)
+        {
+            Size s = image.Descriptor.Size, f = fullImage.Descriptor.Size;
+            return new Rectangle(r.X * s.Width / f.Width, r.Y * s.Height / f.Height, r.Width * s.Width / f.Width, r.Height * s.Height / f.Height);
         }
 
         #endregion

@@ -47,6 +47,14 @@ namespace Rendario.ImageProcessing.Tests
             return matcher;
         }
 
+        /// <summary>Rotation correction from -10 to 10 degrees around the nominal, in steps of 2.</summary>
+        private static void SweepTwentyDegrees(PatternMatchAlgorithm strategy)
+        {
+            strategy.EnableRotationCorrection = true;
+            strategy.RangeOfRotation = 20 * Degree;
+            strategy.IncrementOfRotation = 2 * Degree;
+        }
+
         private static Acceptance Threshold(int maxNumberOfMatches)
         {
             return new AcceptByThreshold { Threshold = 0.8, MaxNumberOfMatches = maxNumberOfMatches };
@@ -77,11 +85,12 @@ namespace Rendario.ImageProcessing.Tests
         public void FindsEachCopyOnceByThresholdOrByTotal()
         {
             RawImage pattern = Texture(2, 40);
-            RawImage input = Scene(pattern, new Point(90, 150), new Point(180, 60));
+            // The second copy touches the right and bottom borders.
+            RawImage input = Scene(pattern, new Point(90, 150), new Point(236, 236));
             foreach (Acceptance acceptance in new[] { Threshold(3), new AcceptByTotalNumberOfMatches { TotalNumberOfMatches = 2 } })
             {
                 IImageMatchResults results = Matcher(input, pattern, acceptance, s => { }).Execute();
-                Assert.Equal(new[] { new Point(90, 150), new Point(180, 60) },
+                Assert.Equal(new[] { new Point(90, 150), new Point(236, 236) },
                     results.ResultCollection.Cast<Match>().Select(m => Point.Round(m.Position)).OrderBy(p => p.X));
             }
 
@@ -102,6 +111,19 @@ namespace Rendario.ImageProcessing.Tests
             IImageMatchResults results = Matcher(Scene(pattern, new Point(90, 150)), pattern, Threshold(1),
                 s => { s.DeteriorationCorrection = true; s.DeteriorationThreshold = 1.5; }).Execute();
             Assert.Equal(JobTests.Pixels(pattern), JobTests.Pixels(results.MatchImage));
+
+            // A copy cut off by the right border: no region to copy, but the match stands.
+            results = Matcher(Scene(pattern, new Point(240, 150)), pattern, Threshold(1),
+                s => { s.DeteriorationCorrection = true; s.DeteriorationThreshold = 1.5; }).Execute();
+            Assert.NotEqual(SuccesStatus.Failed, results.ImageMatchStatus);
+            Assert.Null(results.MatchImage);
+            Assert.Single(results.ResultCollection);
+
+            // A turned copy whose enlarged window lies inside the image, near its left border.
+            results = Matcher(Scene(new RIPL().Geometric.Rotate(pattern, 6 * Degree), new Point(40, 150)), pattern, Threshold(1),
+                s => { s.DeteriorationCorrection = true; s.DeteriorationThreshold = 1.5; SweepTwentyDegrees(s); }).Execute();
+            Assert.Equal(new Size(40, 40), results.MatchImage.Size);
+            Assert.True(new RIPL().Statistics.QualityOfMatch(results.MatchImage, pattern) > 0.8);
         }
 
         [Fact]
@@ -122,13 +144,8 @@ namespace Rendario.ImageProcessing.Tests
             RawImage input = Scene(new RIPL().Geometric.Rotate(pattern, 6 * Degree), new Point(90, 150));
             foreach (bool fast in new[] { false, true })
             {
-                Match[] matches = Matcher(input, pattern, Threshold(1), s =>
-                {
-                    s.EnableRotationCorrection = true;
-                    s.EnableFastRotationCorrection = fast;
-                    s.RangeOfRotation = 20 * Degree;
-                    s.IncrementOfRotation = 2 * Degree;
-                }).Execute().ResultCollection.Cast<Match>().ToArray();
+                Match[] matches = Matcher(input, pattern, Threshold(1), s => { SweepTwentyDegrees(s); s.EnableFastRotationCorrection = fast; })
+                    .Execute().ResultCollection.Cast<Match>().ToArray();
                 double[] rotations = matches.Select(m => (double)(Quantity)m.Rotation).ToArray();
                 Assert.InRange(rotations[0], 5 * Degree, 7 * Degree);
                 Assert.InRange(matches[0].Position.X, 89, 91);
@@ -141,6 +158,18 @@ namespace Rendario.ImageProcessing.Tests
                 for (int i = 2; i < rotations.Length; i++)
                     Assert.Equal(fast ? Degree : 2 * Degree, rotations[i] - rotations[i - 1], 6);
             }
+
+            // The angle found first: for a sweep from 0 to 20 degrees, for a coarse pass bounded in
+            // full-size coordinates, and with the angles that find no match (up to 2 above the
+            // threshold) left out of the fit.
+            Func<RawImage, int, Action<PatternMatchAlgorithm>, double> vertex = (scene, maxNumberOfMatches, configure) =>
+                (double)(Quantity)((Match)Matcher(scene, pattern, Threshold(maxNumberOfMatches), s => { SweepTwentyDegrees(s); configure(s); })
+                    .Execute().ResultCollection[0]).Rotation;
+            Assert.InRange(vertex(input, 1, s => s.NominalRotation = 10 * Degree), 5 * Degree, 7 * Degree);
+            Assert.InRange(vertex(input, 1, s => { s.EnableFastRotationCorrection = true; s.Bounded = true; s.BoundRect = new Rectangle(30, 80, 120, 120); }),
+                5 * Degree, 7 * Degree);
+            RawImage turnedFurther = Scene(new RIPL().Geometric.Rotate(pattern, 20 * Degree), new Point(90, 150));
+            Assert.InRange(vertex(turnedFurther, 2, s => s.NominalRotation = 20 * Degree), 19 * Degree, 21 * Degree);
         }
     }
 }
