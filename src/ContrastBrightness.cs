@@ -29,24 +29,23 @@ namespace Rendario.ImageProcessing.RawImageImplementation
             // "preparations for tone mapping:
             ///////////////////////////////////
 
-            //Calculate maximum gray level:
+            //Calculate the number of gray levels:
 
-            int maximumGrayLevel = (int)Math.Pow(2.0, img.Descriptor.Bits);
+            int numberOfGrayLevels = (int)Math.Pow(2.0, img.Descriptor.Bits);
 
             ////////////////
             // calc histogram for the given image
             ////////////////
             using (RIPL ripl = new RIPL())
             {
-                // Despite its name, cumHistogram holds plain per-level counts. The loop below
-                // accumulates them itself.
-                int[] cumHistogram = ripl.Statistics.Histogram(modImg, maximumGrayLevel);
+                // Plain per-level counts. The loop below accumulates them itself.
+                int[] histogram = ripl.Statistics.Histogram(modImg, numberOfGrayLevels);
 
                 // Pixel value for which major parts of the population is affected. 
                 int startIdx = 0;
                 // If no cumulative fraction is <= TopTailFraction, endIdx stays at the last gray
                 // level.
-                int endIdx = maximumGrayLevel - 1;
+                int endIdx = numberOfGrayLevels - 1;
 
                 #region Cumulative closure over the data constraining start idx and end idx with the cut fraction.
                 int cumulativeOccurences = 0;        // used to calc the percentage.
@@ -59,9 +58,9 @@ namespace Rendario.ImageProcessing.RawImageImplementation
                 // BottomTailFraction. endIdx ends as the last level at or under TopTailFraction.
                 // For example, with Bottom 0.01, a level holding 0.5% cumulative becomes startIdx,
                 // and the next level above 1% does not.
-                for (int i = 0; i < cumHistogram.Length; ++i)
+                for (int i = 0; i < histogram.Length; ++i)
                 {
-                    cumulativeOccurences += cumHistogram[i];
+                    cumulativeOccurences += histogram[i];
 
                     // The total is taken from img, the image being stretched, so the fractions
                     // reach 1.0 at the last occupied level.
@@ -78,7 +77,7 @@ namespace Rendario.ImageProcessing.RawImageImplementation
                 // Perform Histogram Stretch
                 ///////////////////////////////
 
-                double scale = (double)(endIdx - startIdx); // instead of Top and bottom we use endIdx and Startidx
+                double scale = endIdx - startIdx; // instead of Top and bottom we use endIdx and Startidx
 
                 // some helpful ints to avoid frequent substructions.
 
@@ -102,7 +101,7 @@ namespace Rendario.ImageProcessing.RawImageImplementation
                                 // because each element is one byte.
                                 int idxStride = modImg.Descriptor.StrideY;
 
-                                byte MaxByte = 255;
+                                byte MaxByte = byte.MaxValue;
                                 // Values within half a quantum of 1.0 snap to the maximum instead
                                 // of being rounded. This also catches results above 1.0 from
                                 // pixels above endIdx, which would otherwise overflow the cast.
@@ -117,7 +116,7 @@ namespace Rendario.ImageProcessing.RawImageImplementation
 
                                         if (newColorValue < 0)
                                         {
-                                            lpByte[x + y * idxStride] = (byte)0;
+                                            lpByte[x + y * idxStride] = 0;
                                             continue;
                                         }
 
@@ -151,7 +150,7 @@ namespace Rendario.ImageProcessing.RawImageImplementation
 
                                 int idxStride = modImg.Descriptor.StrideY / modImg.Descriptor.StrideX;
 
-                                UInt16 MaxUInt16 = 65535;
+                                UInt16 MaxUInt16 = UInt16.MaxValue;
                                 double relaxedMaxUInt16 = 1.0 / (2.0 * MaxUInt16);
 
                                 for (int y = 0; y < idxH; ++y)
@@ -163,7 +162,7 @@ namespace Rendario.ImageProcessing.RawImageImplementation
 
                                         if (newColorValue < 0.0)
                                         {
-                                            lpUInt16[x + y * idxStride] = (UInt16)0;
+                                            lpUInt16[x + y * idxStride] = 0;
                                             continue;
                                         }
 
@@ -286,7 +285,7 @@ namespace Rendario.ImageProcessing.RawImageImplementation
         {
             RawImage modImg = null;
 
-            using (RIPL riplMO = new RIPL())
+            using (RIPL ripl = new RIPL())
             {
                 int[] map = MapHistogram(img, masterHistogram);
 
