@@ -88,16 +88,11 @@ namespace Rendario.ImageProcessing.RawImageImplementation
             using (RIPL ripl = new RIPL())
             {
                 // To speed up the search we scale down the template in the beginning..
-                int scaledWidth;
-                {
-                    RawImage.DescriptorData descr = theNewFiducialImage.Descriptor;
-                    scaledWidth = descr.Width;
-                }
+                int fiducialWidth = theNewFiducialImage.Descriptor.Width;
+                int fiducialHeight = theNewFiducialImage.Descriptor.Height;
 
-                int scaledHeight = theNewFiducialImage.Descriptor.Height;
-
-                int fiducialWidthScale = Math.Max(1, scaledWidth / MinimalSizeOfTemplate);
-                int fiducialHeightScale = Math.Max(1, scaledHeight / MinimalSizeOfTemplate);
+                int fiducialWidthScale = Math.Max(1, fiducialWidth / MinimalSizeOfTemplate);
+                int fiducialHeightScale = Math.Max(1, fiducialHeight / MinimalSizeOfTemplate);
 
                 RawImage scaledMasterImage = ripl.Geometric.Scale(theNewMasterImage,
                     new Size(theNewMasterImage.Descriptor.Width / fiducialWidthScale,
@@ -131,7 +126,7 @@ namespace Rendario.ImageProcessing.RawImageImplementation
                     meanMasterImage, minimumDynamicRange);
 
                 // 2. Perform matching.
-                RawImage matchIm = (RawImage)
+                RawImage matchIm =
                     ripl.Miscellaneous.MatchTemplate(paddedMaster, scaledFiducialImage);
 
                 // The 16-bit integer recode limits the dynamic range of the correlation map before
@@ -295,7 +290,7 @@ namespace Rendario.ImageProcessing.RawImageImplementation
             //
             // 0. Helper images.
             //
-            Point maxPos3 = new Point(
+            Point fiducialTopLeft = new Point(
                 theOriginalMasterImage.Descriptor.Width / 2 - theOriginalFiducialImage.Descriptor.Width / 2,
                 theOriginalMasterImage.Descriptor.Height / 2 - theOriginalFiducialImage.Descriptor.Height / 2);
 
@@ -315,24 +310,21 @@ namespace Rendario.ImageProcessing.RawImageImplementation
 
             // The original fiducial pixels are pasted back over the centered area, so only the
             // surroundings come from the taper.
-            ripl.Conversions.Paste(taperedFiducialImage, theOriginalFiducialImage, maxPos3);
+            ripl.Conversions.Paste(taperedFiducialImage, theOriginalFiducialImage, fiducialTopLeft);
             ripl.Dispose();
 
-            System.Windows.Point vector = new System.Windows.Point(0.0, 0.0);
-
-            // convert to old coordinates.
+            // The search starts from the master's center.
             Point foundcoords = new Point(
-                theOriginalMasterImage.Descriptor.Width / 2 - (int)vector.X,
-                theOriginalMasterImage.Descriptor.Height / 2 - (int)vector.Y);
+                theOriginalMasterImage.Descriptor.Width / 2,
+                theOriginalMasterImage.Descriptor.Height / 2);
 
 
             double foundX = foundcoords.X;
             double foundY = foundcoords.Y;
 
-            RawImage stop = null;
             // The out parameters overwrite the values from foundcoords. The shift is then added to
             // the master center to give an absolute position.
-            stop = MeasureShift(
+            RawImage stop = MeasureShift(
                 theOriginalMasterImage, 
                 taperedFiducialImage,
                 out foundX, out foundY);
@@ -399,20 +391,18 @@ namespace Rendario.ImageProcessing.RawImageImplementation
             Rectangle matchRectangle,
             Rectangle imageRectangle)
         {
-            bool yesNo = false;
-
             // This rectangle holds the centers at which a template of matchRectangle's size fits
             // completely inside the image. The comparisons are strict, so positions on the edge
             // count as outside.
             Rectangle updatedImageRectangle = new Rectangle(matchRectangle.Width / 2, matchRectangle.Height / 2,
                 imageRectangle.Width - matchRectangle.Width, imageRectangle.Height - matchRectangle.Height);
 
-            yesNo = matchCenter.X > updatedImageRectangle.Left && 
+            bool isInside = matchCenter.X > updatedImageRectangle.Left && 
                 matchCenter.X < updatedImageRectangle.Right
                 && matchCenter.Y > updatedImageRectangle.Top && 
                 matchCenter.Y < updatedImageRectangle.Bottom;
 
-            return yesNo;
+            return isInside;
         }
 
         /// <summary>
@@ -423,8 +413,8 @@ namespace Rendario.ImageProcessing.RawImageImplementation
         {
             // The blocking image is centered on the position and clamped so it lies completely
             // inside the correlation map. Near the edges it is therefore moved, not cropped.
-            position.X -= (int)((double)zeroImage.Descriptor.Width / 2.0);
-            position.Y -= (int)((double)zeroImage.Descriptor.Height / 2.0);
+            position.X -= zeroImage.Descriptor.Width / 2;
+            position.Y -= zeroImage.Descriptor.Height / 2;
 
             position.X = Math.Min(
                 match.Descriptor.Width - zeroImage.Descriptor.Width,
@@ -493,10 +483,10 @@ namespace Rendario.ImageProcessing.RawImageImplementation
             int heightMaster = theMasterImage.Descriptor.Height;
 
             // Calculate bounding box coordinates.
-            double left = position.X - (double)cutsizeXT / 2.0;
-            double right = position.X + (double)cutsizeXT / 2.0;
-            double bottom = position.Y - (double)cutsizeYT / 2.0;
-            double top = position.Y + (double)cutsizeYT / 2.0;
+            double left = position.X - cutsizeXT / 2.0;
+            double right = position.X + cutsizeXT / 2.0;
+            double bottom = position.Y - cutsizeYT / 2.0;
+            double top = position.Y + cutsizeYT / 2.0;
 
             // A box that crosses an edge is slid back inside without being shrunk, as long as the
             // master is larger than the template.
@@ -615,17 +605,17 @@ namespace Rendario.ImageProcessing.RawImageImplementation
 
                 Point peakPos = ripl.Statistics.MaximumPosition(retVal);
 
-                PointF intOldPeakPos = ripl.Statistics.InterpolatePeak(retVal, peakPos, (double)PeakKernel);
+                PointF interpolatedPeakPos = ripl.Statistics.InterpolatePeak(retVal, peakPos, PeakKernel);
 
                 // Peaks past half the image are wrapped to negative shifts. For example, a peak at
                 // X 250 in a 256-wide image means a shift of -6.
-                if (intOldPeakPos.X > (double)retVal.Descriptor.Width * 0.5)
-                    intOldPeakPos.X = intOldPeakPos.X - retVal.Descriptor.Width;
-                if (intOldPeakPos.Y > (double)retVal.Descriptor.Height * 0.5)
-                    intOldPeakPos.Y = intOldPeakPos.Y - retVal.Descriptor.Height;
+                if (interpolatedPeakPos.X > retVal.Descriptor.Width * 0.5)
+                    interpolatedPeakPos.X = interpolatedPeakPos.X - retVal.Descriptor.Width;
+                if (interpolatedPeakPos.Y > retVal.Descriptor.Height * 0.5)
+                    interpolatedPeakPos.Y = interpolatedPeakPos.Y - retVal.Descriptor.Height;
 
-                foundX = intOldPeakPos.X;
-                foundY = intOldPeakPos.Y;
+                foundX = interpolatedPeakPos.X;
+                foundY = interpolatedPeakPos.Y;
             }
             return retVal;
         }
