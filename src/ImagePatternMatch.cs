@@ -101,17 +101,16 @@ namespace Rendario.ImageProcessing.RawImageImplementation
                 double nominal = MatchStrategy.NominalRotation;
                 if (MatchStrategy.EnableFastRotationCorrection)
                 {
-                    ImageMatchResults fastMatchResults = null;
                     // The coarse pass runs on half-size images and looks for only 1 match, without
                     // deterioration correction.
-                    fastMatchResults = ExecuteWithRotationFast(inputImage, patternImage, false, 1, Start, End, Inc);
+                    ImageMatchResults fastMatchResults = ExecuteWithRotationFast(inputImage, patternImage, false, 1, Start, End, Inc);
                     if (fastMatchResults.ResultCollection.Count > 0)
                     {
                         Match fastMatch = (Match)fastMatchResults.ResultCollection[0];
                         // The result entry at index 0 is the vertex match, or a placeholder with
                         // rotation 0 when the vertex angle finds no match. A placeholder therefore
                         // centres the fine search on 0 rad.
-                        nominal = (double)(Quantity)fastMatch.Rotation;
+                        nominal = (double)fastMatch.Rotation;
                         Inc = Math.PI / 180;    //1 degrees
                         // The fine pass covers plus or minus 1 degree around the coarse angle, in
                         // 1-degree steps, which gives 3 data points.
@@ -134,13 +133,12 @@ namespace Rendario.ImageProcessing.RawImageImplementation
         /// </summary>
         private ImageMatchResults ExecuteWithRotationFast(RawImage inputImage, RawImage patternImage, bool DeteriorationCorrection, int NumberToFind, double StartAngle_rad, double EndAngle_rad, double IncAngle_rad)
         {
-            RIPL ripl2 = ripl;
             const int ReduceFactor = 2;
             // Integer division drops odd pixels. For example, a width of 1023 becomes 511.
             Size newImagesize = new Size(inputImage.Descriptor.Size.Width / ReduceFactor, inputImage.Descriptor.Size.Height / ReduceFactor);
             Size newPatternSize = new Size(patternImage.Descriptor.Size.Width / ReduceFactor, patternImage.Descriptor.Size.Height / ReduceFactor);
-            RawImage newInputImage = ripl2.Geometric.Scale(inputImage, newImagesize);
-            RawImage newPatternImage = ripl2.Geometric.Scale(patternImage, newPatternSize);
+            RawImage newInputImage = ripl.Geometric.Scale(inputImage, newImagesize);
+            RawImage newPatternImage = ripl.Geometric.Scale(patternImage, newPatternSize);
             // The step is doubled for the reduced images, so the coarse sweep uses half as many
             // angles as the full-size sweep.
             ImageMatchResults results = ExecuteWithRotation(newInputImage, newPatternImage, DeteriorationCorrection, NumberToFind, StartAngle_rad, EndAngle_rad, IncAngle_rad * ReduceFactor);
@@ -153,7 +151,6 @@ namespace Rendario.ImageProcessing.RawImageImplementation
             const double RadiansToDegrees = 180 / Math.PI;
             ImageMatchResults results = new ImageMatchResults();
             ImageMatchResults newResults = new ImageMatchResults();
-            RIPL ripl2 = ripl;
             // A zero increment or range skips the whole search and returns empty results with the
             // Failed status.
             if ((Math.Abs(Inc) > 0) && (Math.Abs(End - Start) > 0))
@@ -173,7 +170,7 @@ namespace Rendario.ImageProcessing.RawImageImplementation
                 // Calculate the match data points for all angle values.
                 for (int i = 0; i < NumberOfDataPoints; i++)
                 {
-                    theOriginalFiducialImage = ripl2.Geometric.Rotate(patternImage, angle);
+                    theOriginalFiducialImage = ripl.Geometric.Rotate(patternImage, angle);
                     ImageMatchResults matchResult = ExecuteOne(inputImage, theOriginalFiducialImage, false, 1);
 
                     // An angle that finds no match adds no point to the parabola fit.
@@ -191,21 +188,19 @@ namespace Rendario.ImageProcessing.RawImageImplementation
                     }
                     angle += Inc;
                 }
-                PointF[] dummy = null;
                 // The fit uses only the points centred on the highest score, so that the parabola
                 // is fitted to a single peak.
-                dummy = MakeArraySymmetric(buildingCurve.ToArray());
+                PointF[] symmetricCurve = MakeArraySymmetric(buildingCurve.ToArray());
                 // Calculation of the best match with parabola.
-                Parabola calcCurve = new Parabola(dummy, false); // just use real values here.
+                Parabola calcCurve = new Parabola(symmetricCurve, false); // just use real values here.
                 PointF pointOfMax = new PointF();
                 // The X value of the vertex is the best angle, in degrees, interpolated between
                 // the sampled angles.
                 calcCurve.GetVertex(ref pointOfMax);
-                double R_square = calcCurve.GetR2();
                 // the angle with the biggest correlation is calculated in radians.
                 double ResultRad = pointOfMax.X / RadiansToDegrees;
 
-                RawImage theFiducialImage = ripl2.Geometric.Rotate(patternImage, ResultRad);
+                RawImage theFiducialImage = ripl.Geometric.Rotate(patternImage, ResultRad);
                 ImageMatchResults almostMatch = ExecuteOne(inputImage, theFiducialImage, false, 1);
 
                 // Deterioration correction can only work if almostMatch.ResultCollection.Count > 0
@@ -253,7 +248,7 @@ namespace Rendario.ImageProcessing.RawImageImplementation
             double width = templateImage.Descriptor.Width;
             double height = templateImage.Descriptor.Height;
             const double RadiansToDegrees = 180.0 / Math.PI;
-            double rotationAngleInDegrees = (double)(RadiansToDegrees * (Quantity)M.Rotation);
+            double rotationAngleInDegrees = (double)(RadiansToDegrees * M.Rotation);
 
             System.Drawing.Drawing2D.Matrix rotX = new System.Drawing.Drawing2D.Matrix((float)(width / 2.0), 0, (float)(height / 2.0), 0, 0, 0);
             System.Drawing.Drawing2D.Matrix rotY = new System.Drawing.Drawing2D.Matrix((float)(width / 2.0), 0, (float)(height / 2.0), 0, 0, 0);
@@ -281,12 +276,12 @@ namespace Rendario.ImageProcessing.RawImageImplementation
                 // create Snippet from matchImage with plus-signs at corners around borders of templateImage size , snippet size WxH =  templateImage.Descriptor.Width  templateImage.Descriptor.Height,
                 RawImage SnippetFromMatchImage = ripl.Conversions.Copy(testImage, rectInTestImage);
                 // rotate the image -rotationAngleInDegrees 
-                RawImage overlayInRotatedWindow = ripl.Geometric.Rotate(SnippetFromMatchImage, (double)(Quantity)(-M.Rotation));
+                RawImage overlayInRotatedWindow = ripl.Geometric.Rotate(SnippetFromMatchImage, (double)(-M.Rotation));
                 // create Rectangle.FromCenter(center,size) - the resulting "face-up-image" shall have the same size then the original pattern image.
                 Size facedUpImageSize = new Size(templateImage.Descriptor.Width, templateImage.Descriptor.Height);
                 // The rotated window is centre-cropped to the template size, which removes the
                 // padding added above.
-                Point topLeft = new Point((int)((overlayInRotatedWindow.Descriptor.Width - facedUpImageSize.Width) / 2), (int)((overlayInRotatedWindow.Descriptor.Height - facedUpImageSize.Height) / 2));
+                Point topLeft = new Point((overlayInRotatedWindow.Descriptor.Width - facedUpImageSize.Width) / 2, (overlayInRotatedWindow.Descriptor.Height - facedUpImageSize.Height) / 2);
                 rectInTestImage.Location = topLeft;
                 rectInTestImage.Size = facedUpImageSize;
                 holdingImage = ripl.Conversions.Copy(overlayInRotatedWindow, rectInTestImage);
@@ -308,7 +303,7 @@ namespace Rendario.ImageProcessing.RawImageImplementation
             // where: x = independant variable (e.g. Angles)
             //        y = dependant variable (e.g. images) as y(x)
             //        v = output result after symmetrization
-            const double ATLEAST = 3;
+            const int ATLEAST = 3;
             PointF[] return_value = null;
 
             // Find max.
@@ -346,7 +341,7 @@ namespace Rendario.ImageProcessing.RawImageImplementation
             // For example, with a length of 9 and a peak at index 8, indices 6, 7 and 8 are taken.
             if (V_length < ATLEAST)
             {
-                V_length = 3;
+                V_length = ATLEAST;
                 if (iMax <= A.Length / 2)
                 {
                     iMax = 1;
