@@ -15,7 +15,7 @@ namespace Rendario.ImageProcessing.RawImageImplementation
         private bool matchHistograms;
         private Rendario.Imaging.RawImage processedTemplateImage;
         private Rendario.Imaging.RawImage processedInputImage;
-        private ContrastBrightness myCB;
+        private ContrastBrightness contrastBrightness;
 
         public Point MeasureImageAlignment(MeasureImageAlignmentParameters parameters)
         {
@@ -23,7 +23,7 @@ namespace Rendario.ImageProcessing.RawImageImplementation
                 throw new ArgumentException("InputImage and TemplateImage must both be non-null");
 
             // Setting either window option is rejected with NotSupportedException.
-            if ((parameters.WindowRadius != null && parameters.WindowRadius != null) || (parameters.WindowWeight != null && parameters.WindowWeight != null))
+            if (parameters.WindowRadius != null || parameters.WindowWeight != null)
             {
                 throw new NotSupportedException("WindowRadius and WindowWeight are not supported in this version.");
             }
@@ -95,7 +95,7 @@ namespace Rendario.ImageProcessing.RawImageImplementation
             // Histogram matching is on by default, so the input image's brightness is adjusted to
             // match the template unless this is turned off.
             this.matchHistograms = true;
-            this.myCB = new ContrastBrightness();
+            this.contrastBrightness = new ContrastBrightness();
         }
 
         public Point MeasureImageAlignment(Rendario.Imaging.RawImage inputImage, Rendario.Imaging.RawImage templateImage)
@@ -134,7 +134,7 @@ namespace Rendario.ImageProcessing.RawImageImplementation
         {
             // With no rectangle, the measurer covers whatever default area RIA uses. With a
             // rectangle, only that area is used.
-            if (rect != null && rect.HasValue)
+            if (rect.HasValue)
             {
                 return ria.CreateShiftMeasurer(templateImage.Descriptor, this.Rebin, this.FastSize, rect.Value);
             }
@@ -162,7 +162,7 @@ namespace Rendario.ImageProcessing.RawImageImplementation
                 // This runs after the blur, so the input's histogram is matched to the blurred
                 // template.
                 if (this.matchHistograms)
-                    this.processedInputImage = this.myCB.MatchHistogram(this.processedInputImage, this.processedTemplateImage);
+                    this.processedInputImage = this.contrastBrightness.MatchHistogram(this.processedInputImage, this.processedTemplateImage);
 
                 // The first ComputeShift sets the template as the reference, and only the second
                 // result, for the input, is kept. Reversing these two calls would invert the
