@@ -11,16 +11,16 @@ namespace Rendario.ImageProcessing.RawImageImplementation
     /// </summary>
     class DriftCorrectedImaging : IDriftCorrectedImaging, IDisposable
     {
-        /// <summary>
-        /// Holds the aligned result and receives every blended frame; it is the same object passed
-        /// in as firstImage, so the caller's image is modified in place.
-        /// </summary>
         RIPL ripl = new RIPL();
         RIA ria = new RIA();
 
         private bool disposed;
 
         private Rendario.Imaging.RIA.ShiftMeasurer measure;
+        /// <summary>
+        /// Holds the aligned result and receives every blended frame; it is the same object passed
+        /// in as firstImage, so the caller's image is modified in place.
+        /// </summary>
         private Rendario.Imaging.RawImage dcImage;
         private Rectangle reducedAreaSettings = Rectangle.Empty; //rectangle empty means, full area should be used
         private bool averaging = true;
@@ -120,10 +120,6 @@ namespace Rendario.ImageProcessing.RawImageImplementation
             LastDcfaShiftX = shiftX;
             LastDcfaShiftY = shiftY;
 
-            Point s = new Point();
-            // Rounds half up to the nearest pixel. For example, 2.5 becomes 3 and -2.5 becomes -2.
-            s.X = (int)System.Math.Floor(LastDcfaShiftX + 0.5);
-            s.Y = (int)System.Math.Floor(LastDcfaShiftY + 0.5);
             PointF p = new PointF();
             p.X = shiftX;
             p.Y = shiftY;
@@ -134,14 +130,13 @@ namespace Rendario.ImageProcessing.RawImageImplementation
             initalWeightF1 -= initalWeightF2;
             if (averaging)
             {
-                double divider = 1.0;
                 // Post-increment: the second frame is weighted 1/2, the third 1/3, and so on,
                 // which keeps DCImage a running mean of all frames. For example, with 3 frames the
                 // third frame gets 0.333 and the result so far gets 0.667.
-                initalWeightF2 = divider / this.currentImageIndex++;
+                initalWeightF2 = 1.0 / this.currentImageIndex++;
                 initalWeightF1 = 1.0 - initalWeightF2;
             }
-            // Blends with the sub-pixel shift p. The rounded point s is not used here.
+            // Blends with the sub-pixel shift p.
             ripl.Basic.Blend(dcImage, image, p, initalWeightF1, initalWeightF2);
 
         }
