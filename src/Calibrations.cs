@@ -218,8 +218,8 @@ namespace Rendario.ImageProcessing.RawImageImplementation
             descriptor.Offset = 0;
             // Rows are packed with no padding: StrideY is width times 4 bytes, and StrideX is one
             // float.
-            descriptor.StrideY = descriptor.Width * 4;
-            descriptor.StrideX = 4;
+            descriptor.StrideY = descriptor.Width * sizeof(float);
+            descriptor.StrideX = sizeof(float);
 
             return descriptor;
         }
