@@ -621,7 +621,7 @@ namespace Rendario.ImageProcessing.RawImageImplementation
                 // Stride includes row padding. This is the number of bytes left at the end of each
                 // row after the last pixel. For example, width 5 at 3 bytes with stride 16 gives
                 // 1.
-                int bbmpBytesInRow = bmpData.Stride - (bitmapWidth * bytesPerPixel);
+                int paddingBytesInRow = bmpData.Stride - (bitmapWidth * bytesPerPixel);
 
                 byte* _rgbPtr = (byte*)(void*)ptrFirstPixel;
 
@@ -639,7 +639,7 @@ namespace Rendario.ImageProcessing.RawImageImplementation
 
                     // Skips the row padding so the pointer starts exactly at the next row's first
                     // pixel.
-                    _rgbPtr += bbmpBytesInRow;
+                    _rgbPtr += paddingBytesInRow;
 
                 }
 
@@ -1195,7 +1195,7 @@ namespace Rendario.ImageProcessing.RawImageImplementation
                     return;
 
                 Int32 loops = 0;
-                Int32 i, ii, dummyInt;
+                Int32 i, ii, removedCount;
                 TEdge[] tempEdges;
                 double avg = 0.0;
                 double sigma = 0.0;
@@ -1228,10 +1228,10 @@ namespace Rendario.ImageProcessing.RawImageImplementation
                     // Records the count before this pass, not after it.
                     EdgeSize = nEdges;
                     Edges = tempEdges;
-                    dummyInt = (nEdges - ii);
-                    this.runLog.AppendLine("  RejectOutliers removing " + dummyInt + " points");
+                    removedCount = (nEdges - ii);
+                    this.runLog.AppendLine("  RejectOutliers removing " + removedCount + " points");
                     nEdges = ii;
-                } while ((dummyInt >= 100) && (loops <= 10));
+                } while ((removedCount >= 100) && (loops <= 10));
 
                 // Trims the shared buffer down to the kept edges.
                 Edges = new TEdge[nEdges];
