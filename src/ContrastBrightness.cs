@@ -219,7 +219,7 @@ namespace Rendario.ImageProcessing.RawImageImplementation
                     return histogramMap;
                 }
 
-                int tmpIntTot = 0;
+                int masterTotal = 0;
                 int idxTimg, inxTmaster;
                 // Image fractions are normalized by the pixel count. Master fractions are
                 // normalized by the sum of the master's bins, so the master may come from an image
@@ -234,7 +234,7 @@ namespace Rendario.ImageProcessing.RawImageImplementation
                     // advances to keep mapping to themselves.
                     histogramMap[idxTimg] = idxTimg;
 
-                    tmpIntTot += masterHistogram[idxTimg];
+                    masterTotal += masterHistogram[idxTimg];
                 }
 
                 imgCumHistNorm[0] = (double)(imgHist[0]) / (double)(iTot);
@@ -247,12 +247,12 @@ namespace Rendario.ImageProcessing.RawImageImplementation
 
                 // A master histogram whose bins sum to zero makes every master fraction NaN. The
                 // comparison below then always fails, and the identity map stays in place.
-                masterCumHistNorm[0] = (double)(masterHistogram[0]) / (double)(tmpIntTot);
+                masterCumHistNorm[0] = (double)(masterHistogram[0]) / (double)(masterTotal);
 
                 for (idxTimg = 1; idxTimg < histSize; ++idxTimg)
                 {
                     masterCumHistNorm[idxTimg] = masterCumHistNorm[idxTimg - 1]
-                                                 + (double)(masterHistogram[idxTimg]) / (double)(tmpIntTot);
+                                                 + (double)(masterHistogram[idxTimg]) / (double)(masterTotal);
                 }
                 //
                 //

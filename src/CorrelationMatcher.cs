@@ -155,7 +155,7 @@ namespace Rendario.ImageProcessing.RawImageImplementation
                 int iter = 0;
                 bool loop = true;
 
-                RawImage newStop = null;
+                RawImage correlationImage = null;
 
                 RawImage stop = new RawImage(
                     new Size(2 * theNewFiducialImage.Descriptor.Width / fiducialWidthScale,
@@ -197,7 +197,7 @@ namespace Rendario.ImageProcessing.RawImageImplementation
 
                     // The coarse position is refined at full resolution on the new images. The
                     // score is then taken on the original images at the rounded position.
-                    newStop = RefineMatch(
+                    correlationImage = RefineMatch(
                         theNewMasterImage, theNewFiducialImage, 
                         pos, 
                         ref foundX, ref foundY);
@@ -233,9 +233,9 @@ namespace Rendario.ImageProcessing.RawImageImplementation
                         match.Scale = new PointF(1.0f, 1.0f);
                         match.Score = lastScore; 
 
-                        if (newStop != null)
+                        if (correlationImage != null)
                         {
-                            match.CorrelationImage = newStop.Clone(RawImage.Access.TEMP_COPY);
+                            match.CorrelationImage = correlationImage.Clone(RawImage.Access.TEMP_COPY);
 
                             SuccesStatus status = SuccesStatus.SUCCES;
 
@@ -324,7 +324,7 @@ namespace Rendario.ImageProcessing.RawImageImplementation
 
             // The out parameters overwrite the values from foundcoords. The shift is then added to
             // the master center to give an absolute position.
-            RawImage stop = MeasureShift(
+            RawImage correlationImage = MeasureShift(
                 theOriginalMasterImage, 
                 taperedFiducialImage,
                 out foundX, out foundY);
@@ -335,7 +335,7 @@ namespace Rendario.ImageProcessing.RawImageImplementation
             foundcoords.X = (int)(foundX + 0.5f);
             foundcoords.Y = (int)(foundY + 0.5f);
 
-            stop = RefineMatch(theNewMasterImage, 
+            correlationImage = RefineMatch(theNewMasterImage, 
                 theNewFiducialImage, 
                 foundcoords,
                 ref foundX, ref foundY);
@@ -375,9 +375,9 @@ namespace Rendario.ImageProcessing.RawImageImplementation
                 succesStatus = SuccesStatus.PARTIAL_SUCCES;
             }
 
-            if (stop != null)
+            if (correlationImage != null)
             {
-                match.CorrelationImage = stop.Clone(RawImage.Access.TEMP_COPY);
+                match.CorrelationImage = correlationImage.Clone(RawImage.Access.TEMP_COPY);
                 if (match.Score < acceptance.Threshold)
                     succesStatus = SuccesStatus.PARTIAL_SUCCES;
             }

@@ -842,9 +842,9 @@ namespace Rendario.ImageProcessing.RawImageImplementation
                 {
                     // Adding nGradient converts gradient-array coordinates to image coordinates,
                     // since the gradient array is inset by nGradient.
-                    double xx3 = i + n * di + Preferences.nGradient;
-                    double yy3 = j + n * dj + Preferences.nGradient;
-                    line[n + nMin] = this.GetAvgNorm(xx3, yy3, this.FData);
+                    double sampleX = i + n * di + Preferences.nGradient;
+                    double sampleY = j + n * dj + Preferences.nGradient;
+                    line[n + nMin] = this.GetAvgNorm(sampleX, sampleY, this.FData);
                 }
             }
 

@@ -156,7 +156,7 @@ namespace Rendario.ImageProcessing.RawImageImplementation
             if ((Math.Abs(Inc) > 0) && (Math.Abs(End - Start) > 0))
             {
                 double angle = Start;
-                RawImage theOriginalFiducialImage;
+                RawImage theRotatedFiducialImage;
 
                 // Number of data points in the for loop below
                 int NumberOfDataPoints = (int)Math.Abs(1 + (End - Start) / Inc);
@@ -170,8 +170,8 @@ namespace Rendario.ImageProcessing.RawImageImplementation
                 // Calculate the match data points for all angle values.
                 for (int i = 0; i < NumberOfDataPoints; i++)
                 {
-                    theOriginalFiducialImage = ripl.Geometric.Rotate(patternImage, angle);
-                    ImageMatchResults matchResult = ExecuteOne(inputImage, theOriginalFiducialImage, false, 1);
+                    theRotatedFiducialImage = ripl.Geometric.Rotate(patternImage, angle);
+                    ImageMatchResults matchResult = ExecuteOne(inputImage, theRotatedFiducialImage, false, 1);
 
                     // An angle that finds no match adds no point to the parabola fit.
                     if (matchResult.ResultCollection.Count > 0)
